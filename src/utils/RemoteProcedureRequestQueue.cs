@@ -436,12 +436,10 @@ namespace com.garrarel.snowstorm.rpc.utils
 		[Conditional("DEBUG")]
 		public void Dump()
 		{	
-			List<string> lines = new List<string>();
-			
 			foreach(string currentModule in requestQueueByProviderCName.Keys)
 			{
 				//process module level
-				lines.Add(string.Format("ProviderCName=\"{0}\"", currentModule));
+				Log.Debug("ProviderCName=\"{0}\"", currentModule);
 				
 				//process each methodName within
 				RequestQueueDictionary rqd = null;
