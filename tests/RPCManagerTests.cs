@@ -125,6 +125,8 @@ namespace com.garrarel.snowstorm.rpc.tests
 
             Communication.MainDriver = null;
             var lateManager = new RPCManager();
+            // It stays subscribed to OnMainDriverSet, so it must not log into the tests that follow.
+            lateManager.EnableLogging = false;
             var lateProvider = new Provider();
             lateManager.Register(lateProvider);
             var lateDriver = new CommunicationDriverBase(Serve);
