@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Reflection;
 
 using com.garrarel.snowstorm.rpc.utils;
@@ -11,6 +10,8 @@ namespace com.garrarel.snowstorm.rpc.tests
     public class DynamicInvocationUtilsTests
     {
         private static void Handler(int count, float ratio, List<int> ids, Exception error, string name) { }
+
+        private static void ListHandler(IEnumerable<long> values) { }
 
         private static readonly MethodInfo handler =
             typeof(DynamicInvocationUtilsTests).GetMethod("Handler", BindingFlags.Static | BindingFlags.NonPublic);
@@ -24,20 +25,24 @@ namespace com.garrarel.snowstorm.rpc.tests
 
             Assert.Equal(new object[] { 5, 0.5f, new List<int> { 1, 2 }, error, null }, parameters);
             handler.Invoke(null, parameters);
+
+            // A list the parameter can take as it is passes unchanged.
+            var values = new List<long> { 3000000000L };
+            var forInterface = new object[] { values };
+            DynamicInvocationUtils.PrepareReflectiveInvokeParameters(
+                typeof(DynamicInvocationUtilsTests).GetMethod("ListHandler", BindingFlags.Static | BindingFlags.NonPublic), ref forInterface);
+            Assert.Same(values, forInterface[0]);
         }
 
         [Fact]
-        public void OverflowIsLoggedAndTheValueKept()
+        public void OverflowThrowsNamingTheParameter()
         {
-            var log = new StringWriter();
-            Console.SetOut(log);
-            var parameters = new object[] { 3000000000L, 1f, new List<object> { 4000000000L }, null, "n" };
-            DynamicInvocationUtils.PrepareReflectiveInvokeParameters(handler, ref parameters);
-
-            Assert.Equal(3000000000L, parameters[0]);
-            Assert.IsType<List<object>>(parameters[2]);
-            Assert.Contains("parameter 'count' of method 'Handler'", log.ToString());
-            Assert.Contains("parameter 'ids' of method 'Handler'", log.ToString());
+            var value = new object[] { 3000000000L, 1f, null, null, "n" };
+            Assert.Contains("parameter 'count' of method 'Handler'", Assert.Throws<OverflowException>(
+                () => DynamicInvocationUtils.PrepareReflectiveInvokeParameters(handler, ref value)).Message);
+            var list = new object[] { 1, 1f, new List<object> { 4000000000L }, null, "n" };
+            Assert.Contains("parameter 'ids' of method 'Handler'", Assert.Throws<OverflowException>(
+                () => DynamicInvocationUtils.PrepareReflectiveInvokeParameters(handler, ref list)).Message);
         }
 
         [Fact]

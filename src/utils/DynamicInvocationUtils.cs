@@ -66,25 +66,23 @@ namespace com.garrarel.snowstorm.rpc.utils
                 var actualType = parameter.GetType();
 
                 //a list is there, and the method wants a non-array type
-                if ((parameter is IList) && (!actualType.IsArray))
+                if ((parameter is IList) && (!actualType.IsArray) && !expectedType.IsAssignableFrom(actualType))
                 {
                     // a list cannot be a list (e.g., received a List<T> but needs a List<int>)
                     try
                     {
-                        // Any non-array IList goes through here, so a List parameter is required;
-                        // an expected type that is not a List<> throws ArgumentException, which
-                        // this catch does not intercept.
+                        // A non-array IList the parameter cannot take goes through here, so a List
+                        // parameter is required; an expected type that is not a List<> throws
+                        // ArgumentException, which this catch does not intercept.
                         parameters[i] = SwitchListType((IList) parameter, expectedType);
                         continue;
                     }
-                    catch (OverflowException)
+                    catch (OverflowException e)
                     {
-                        // On overflow the error is logged and the original value stays in the
-                        // array, so the later invoke fails with a type mismatch rather than this
-                        // message.
-                        Log.Error(
+                        // On overflow no invoke is attempted: the error names the parameter.
+                        throw new OverflowException(string.Format(
                             "Failed to convert value '{0}' into a '{1}' for parameter '{2}' of method '{3}' (internal primitive overflowed when converting)",
-                            parameter, expectedType, methodInfoParameters[i].Name, methodToInvoke.Name);
+                            parameter, expectedType, methodInfoParameters[i].Name, methodToInvoke.Name), e);
                     }
                 }
                 else if (actualType.IsValueType && expectedType.IsValueType)
@@ -93,15 +91,15 @@ namespace com.garrarel.snowstorm.rpc.utils
                     try
                     {
                         // Example: a long 5 received for an int parameter becomes int 5; a long
-                        // 3000000000 overflows Int32 and is logged instead.
+                        // 3000000000 overflows Int32 and throws instead.
                         parameters[i] = ConvertValueTypes((ValueType) parameter, expectedType);
                         continue;
                     }
-                    catch (OverflowException)
+                    catch (OverflowException e)
                     {
-                        Log.Error(
+                        throw new OverflowException(string.Format(
                             "Failed to convert value '{0}' into a '{1}' for parameter '{2}' of method '{3}' (internal primitive overflowed when converting)",
-                            parameter, expectedType, methodInfoParameters[i].Name, methodToInvoke.Name);
+                            parameter, expectedType, methodInfoParameters[i].Name, methodToInvoke.Name), e);
                     }
                 }
                 else
