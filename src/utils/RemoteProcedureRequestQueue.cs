@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using com.garrarel.snowstorm.rpc.messaging;
 using allalor.common.log;
 
@@ -289,7 +290,7 @@ namespace com.garrarel.snowstorm.rpc.utils
 				// Takes the first non-empty procedure queue of the first provider that has one;
 				// which provider and procedure wins depends on dictionary enumeration order, not
 				// on arrival time.
-				Queue<RemoteProcedureRequest> rQueue = System.Linq.Enumerable.FirstOrDefault<Queue<RemoteProcedureRequest>>(rqd.Values, v => v.Count > 0);
+				Queue<RemoteProcedureRequest> rQueue = rqd.Values.FirstOrDefault(v => v.Count > 0);
 				if(rQueue != null)
 				{
 					req = rQueue.Peek();
@@ -310,7 +311,7 @@ namespace com.garrarel.snowstorm.rpc.utils
 			{
 				// Same pick rule as Peek, so a Dequeue right after a Peek returns the request Peek
 				// showed, as long as nothing was enqueued in between.
-				Queue<RemoteProcedureRequest> rQueue = System.Linq.Enumerable.FirstOrDefault<Queue<RemoteProcedureRequest>>(rqd.Values, v => v.Count > 0);
+				Queue<RemoteProcedureRequest> rQueue = rqd.Values.FirstOrDefault(v => v.Count > 0);
 				if(rQueue != null)
 				{
 					req = rQueue.Dequeue();
@@ -335,7 +336,7 @@ namespace com.garrarel.snowstorm.rpc.utils
 			{
 				// Only the provider is fixed here; the procedure is again whichever non-empty
 				// queue enumerates first.
-				rQueue = System.Linq.Enumerable.FirstOrDefault<Queue<RemoteProcedureRequest>>(rqd.Values, v => v.Count > 0);
+				rQueue = rqd.Values.FirstOrDefault(v => v.Count > 0);
 				if(rQueue != null)
 				{
 					req = rQueue.Dequeue();
