@@ -453,14 +453,14 @@ namespace com.garrarel.snowstorm.rpc.utils
 						
 						Log.Debug("ProcedureName={0}, QueueCount={1}, hasCompressionMethod={2}", currentProcedure, requestQueue.Count, hasCompressionMethod);
 						
-						foreach(RemoteProcedureRequest cartridgeRequest in requestQueue)
+						foreach(RemoteProcedureRequest queuedRequest in requestQueue)
 						{
-							Log.Debug("\t > {0}", cartridgeRequest);
+							Log.Debug("\t > {0}", queuedRequest);
 							// Relies on Enqueue having rejected null parameters, so every stored
 							// request has a list.
-							for(int i=0; i<cartridgeRequest.parameters.Count; i++)
+							for(int i=0; i<queuedRequest.parameters.Count; i++)
 							{
-								Log.Debug("\t\t >> parameters[{0}]={1}", i, cartridgeRequest.parameters[i]);
+								Log.Debug("\t\t >> parameters[{0}]={1}", i, queuedRequest.parameters[i]);
 							}
 						}
 					}
