@@ -247,9 +247,9 @@ namespace com.garrarel.snowstorm.rpc.utils
                     catch (Exception e)
                     {
                         //poor mans version handling for regular lists and unity's infinitely-broken-when-trying-to-serialize lists (but there might be more rules ahead anyways)
-                        var isList = element as IList;
-                        if (isList != null)
-                            Log.Error("corrupt list => t={0}", ((IList) element).ListDump());
+                        var listElement = element as IList;
+                        if (listElement != null)
+                            Log.Error("corrupt list => t={0}", listElement.ListDump());
                         else
                             Log.Error("corrupt element => t={0}", element);
 
