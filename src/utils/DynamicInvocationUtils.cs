@@ -105,10 +105,10 @@ namespace com.garrarel.snowstorm.rpc.utils
                 else
                 {
                     // 3. only reference types may be cast, for all else it should be strict type matching
-                    var parameterIsretypable = expectedType.IsAssignableFrom(actualType);
+                    var parameterIsRetypable = expectedType.IsAssignableFrom(actualType);
                     // Only reference assignability is checked here, so a subclass or an interface
                     // implementation is accepted without conversion.
-                    if (parameterIsretypable)
+                    if (parameterIsRetypable)
                         continue;
 
                     var errorMsg =
